@@ -9,19 +9,6 @@ using Eltarel.PowerBi.Visuals;
 
 namespace Eltarel.PowerBi;
 
-/// <summary>One column to load from the source.</summary>
-/// <param name="Name">Name the column will have in the model.</param>
-/// <param name="Source">Column in the source table; <see langword="null"/> keeps the name.</param>
-/// <param name="Type">Logical type; <see langword="null"/> is taken from the source.</param>
-/// <param name="Format">Display format string.</param>
-/// <param name="Hidden">Hide the column from the report's field list.</param>
-public sealed record ColumnInput(string Name, string? Source, string? Type, string? Format, bool Hidden);
-
-/// <summary>A field referenced by a visual, with the aggregation to apply.</summary>
-/// <param name="Reference"><c>Table[Field]</c> or a measure name.</param>
-/// <param name="Aggregation">One of the aggregations reports support, or <see langword="null"/>.</param>
-public sealed record FieldInput(string Reference, string? Aggregation);
-
 /// <summary>
 /// Authoring operations on report projects kept in a workspace. Every operation loads a project, changes
 /// it, saves it and returns an object describing the result.
