@@ -37,7 +37,7 @@ public static class ReportServerStandIn
 
     /// <summary>
     ///     Builds, but does not start, the application. Arguments go to <see cref="WebApplication.CreateBuilder(string[])" />,
-    ///     so <c>--urls http://127.0.0.1:0</c> works; StandIn:ProductName and StandIn:ProductVersion override what System reports.
+    ///     so <c>--urls http://127.0.0.1:0</c> works.
     /// </summary>
     public static WebApplication Build(string[] args)
     {
@@ -46,9 +46,7 @@ public static class ReportServerStandIn
         builder.WebHost.ConfigureKestrel(options => options.Limits.MaxRequestBodySize = 1L << 30);
         var app = builder.Build();
 
-        var catalog = new Catalog(
-            app.Configuration["StandIn:ProductName"] ?? "Power BI Report Server (stand-in)",
-            app.Configuration["StandIn:ProductVersion"] ?? "15.0.0.0");
+        var catalog = new Catalog("Power BI Report Server (stand-in)", "15.0.0.0");
         app.Run(context => HandleAsync(context, catalog));
         return app;
     }
