@@ -172,8 +172,8 @@ public static class ProjectRenderer
             }
             else
             {
-                var data = project.DataSource
-                           ?? throw new PowerBiException("data_source_missing", $"Table '{table.Name}' loads from a database, but the report has no data source. Set one first.");
+                // TmdlWriter.Write, which runs first, has already refused a loaded table without a data source.
+                var data = project.DataSource!;
                 source = new JsonObject { ["type"] = "m", ["expression"] = Expression(ModelText.BuildLoadQuery(data, table)) };
                 mode = string.Equals(data.Mode, "directQuery", StringComparison.OrdinalIgnoreCase) ? "directQuery" : "import";
             }
