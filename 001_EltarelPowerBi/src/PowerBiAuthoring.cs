@@ -420,8 +420,14 @@ public sealed class PowerBiAuthoringService
             Sort = NormaliseSort(sort),
         };
         // The page's current visual count is part of the identifier, so two visuals of the same
-        // type and title on one page still get different names.
-        visual.Name = Naming.StableId("visual", target.Name, visual.Type, visual.Title ?? string.Empty, target.Visuals.Count.ToString(CultureInfo.InvariantCulture));
+        // type and title on one page still get different names. After a removal the count can
+        // repeat a survivor's, so it counts on until the identifier is free.
+        var index = target.Visuals.Count;
+        do
+        {
+            visual.Name = Naming.StableId("visual", target.Name, visual.Type, visual.Title ?? string.Empty, (index++).ToString(CultureInfo.InvariantCulture));
+        }
+        while (target.Visuals.Any(existing => existing.Name == visual.Name));
         // Options and fields are applied before placement because PlaceOnGrid sizes the visual
         // from the visual itself.
         ApplyOptions(visual, options);

@@ -226,7 +226,12 @@ public sealed class AuthoringJobTests
         service.CreateRelationship("Sales", "Sales[BranchId]", "Branch[BranchId]", null, true);
         service.CreatePage("Sales", "One", null, null, false);
         service.CreatePage("Sales", "Two", null, null, false);
-        service.AddVisual("Sales", "One", "card", "KPI", Workspace.Fields(("values", ["Sales[Revenue]"])), null, null, null, null, null, Workspace.NoOptions);
+        string AddKpi() => Workspace.Json(service.AddVisual("Sales", "One", "card", "KPI", Workspace.Fields(("values", ["Sales[Revenue]"])), null, null, null, null, null, Workspace.NoOptions)).GetProperty("details").GetProperty("visual").GetString()!;
+        var first = AddKpi();
+        var twin = AddKpi();
+        service.RemoveItem("Sales", "visual", first, "One", null);
+        Assert.NotEqual(twin, AddKpi());
+        service.RemoveItem("Sales", "visual", twin, "One", null);
 
         service.RemoveItem("Sales", "visual", "kpi", "One", null);
         service.RemoveItem("Sales", "page", "Two", null, null);
@@ -250,6 +255,7 @@ public sealed class AuthoringJobTests
         using var workspace = await new Workspace().WithSalesAsync();
         var service = workspace.Service;
         service.CreateMeasure("Sales", "Sales", "Broken", "SUM ( Sales[Missing] )", null, null, null);
+        service.CreateMeasure("Sales", "Sales", "Site", "IF ( SUM ( Sales[Amount] ) > 0, \"https://eltarel.ir/a--b\", BLANK () )", null, null, null);
 
         var result = Workspace.Json(service.Validate("Sales"));
         Assert.False(result.GetProperty("valid").GetBoolean());

@@ -21,8 +21,14 @@ public static partial class TmdlWriter
         foreach (var table in project.Tables)
         {
             // Two table names that differ only in characters FileName turns into underscores map
-            // to the same key, and the later table replaces the earlier one.
-            files["tables/" + FileName(table.Name) + ".tmdl"] = WriteTable(project, table);
+            // to the same file name, so the later table gets a numbered one instead.
+            var path = "tables/" + FileName(table.Name) + ".tmdl";
+            for (var number = 2; files.ContainsKey(path); number++)
+            {
+                path = $"tables/{FileName(table.Name)} ({number}).tmdl";
+            }
+
+            files[path] = WriteTable(project, table);
         }
 
         if (project.Relationships.Count > 0)
@@ -42,9 +48,9 @@ public static partial class TmdlWriter
         b.Append("\tsourceQueryCulture: en-US\n");
         b.Append("\tdataAccessOptions\n\t\tlegacyRedirects\n\t\treturnErrorValuesAsNull\n\n");
         b.Append("annotation __PBI_TimeIntelligenceEnabled = 0\n\n");
-        // Only the double quotes inside a name are backslash-escaped here, because the query order
-        // is a JSON-style array of strings rather than a TMDL name.
-        var order = string.Join(",", ModelText.QueryTables(project).Select(table => "\"" + table.Name.Replace("\"", "\\\"", StringComparison.Ordinal) + "\""));
+        // Only backslashes and double quotes inside a name are backslash-escaped here, because the
+        // query order is a JSON-style array of strings rather than a TMDL name.
+        var order = string.Join(",", ModelText.QueryTables(project).Select(table => "\"" + table.Name.Replace("\\", "\\\\", StringComparison.Ordinal).Replace("\"", "\\\"", StringComparison.Ordinal) + "\""));
         b.Append($"annotation PBI_QueryOrder = [{order}]\n\n");
         foreach (var table in project.Tables)
         {

@@ -405,15 +405,13 @@ public static partial class ProjectValidator
 
     private static string StripStringsAndComments(string expression)
     {
-        // Block comments are removed before line comments, so a "//" or "--" inside a block
-        // comment cannot swallow the text after the comment's closing marker on that line.
-        string value = BlockComment().Replace(expression, " ");
-        value = LineComment().Replace(value, " ");
+        // Literals and comments are found in one pass from the left, so a "//" or "--" inside a
+        // string literal or a block comment, or a quote inside a comment, stays part of it.
         // Each string literal becomes an empty pair of quotes rather than disappearing, so the
         // expression keeps a token in that place, and a "]" or "(" inside the literal no longer
         // affects the counts below. A doubled quote inside a literal is part of the literal,
-        // matching the escaping the StringLiteral pattern allows.
-        return StringLiteral().Replace(value, "\"\"");
+        // matching the escaping the pattern allows. A comment becomes a space.
+        return StringOrComment().Replace(expression, match => match.Value.StartsWith('"') ? "\"\"" : " ");
     }
 
     // Escaped brackets (]] and [[) and nested brackets are ignored deliberately: they have to be within working names
@@ -425,12 +423,7 @@ public static partial class ProjectValidator
     [GeneratedRegex(@"\[(?<field>[^\]]+)\]")]
     private static partial Regex BareReference();
 
-    [GeneratedRegex(@"/\*.*?\*/", RegexOptions.Singleline)]
-    private static partial Regex BlockComment();
-
-    [GeneratedRegex(@"(//|--)[^\n]*")]
-    private static partial Regex LineComment();
-
-    [GeneratedRegex(@"""(?:[^""]|"""")*""")]
-    private static partial Regex StringLiteral();
+    // A string literal, a block comment or a line comment, whichever starts first.
+    [GeneratedRegex(@"""(?:[^""]|"""")*""|/\*.*?\*/|(//|--)[^\n]*", RegexOptions.Singleline)]
+    private static partial Regex StringOrComment();
 }
