@@ -16,28 +16,14 @@ var hello = new ConnectorHello
         .Select(product => new ConnectorInventoryItem(product.Name, ConnectorInventoryItem.ArtCraftKind, product.Category))
         .ToList(),
 };
-var helloJson = JsonSerializer.Serialize(new ConnectorEnvelope
-{
-    ProtocolVersion = ConnectorProtocol.Version,
-    MessageId = "msg-1",
-    MessageType = ConnectorMessageTypes.Hello,
-    Timestamp = timestamp,
-    Payload = JsonSerializer.SerializeToElement(hello, options),
-}, options);
+var helloJson = Envelope("msg-1", ConnectorMessageTypes.Hello, JsonSerializer.SerializeToElement(hello, options));
 
 var request = new OperationRequest
 {
     Operation = "photocraft.open",
     Arguments = JsonSerializer.SerializeToElement(new { path = "C:/art/poster.psd" }, options),
 };
-var requestJson = JsonSerializer.Serialize(new ConnectorEnvelope
-{
-    ProtocolVersion = ConnectorProtocol.Version,
-    MessageId = "msg-2",
-    MessageType = ConnectorMessageTypes.OperationRequest,
-    Timestamp = timestamp,
-    Payload = JsonSerializer.SerializeToElement(request, options),
-}, options);
+var requestJson = Envelope("msg-2", ConnectorMessageTypes.OperationRequest, JsonSerializer.SerializeToElement(request, options));
 
 Console.WriteLine(helloJson);
 Console.WriteLine(requestJson);
@@ -64,3 +50,13 @@ var arguments = photoCraft.BuildArguments(
     writeRoot: "C:/art/out",
     tokenFile: "C:/art/token.txt");
 Console.WriteLine($"{photoCraft.Id} {string.Join(' ', arguments)}");
+
+// Every message travels in an envelope that names its type; the payload is the message itself.
+string Envelope(string messageId, string messageType, JsonElement payload) => JsonSerializer.Serialize(new ConnectorEnvelope
+{
+    ProtocolVersion = ConnectorProtocol.Version,
+    MessageId = messageId,
+    MessageType = messageType,
+    Timestamp = timestamp,
+    Payload = payload,
+}, options);
