@@ -49,13 +49,13 @@ public sealed class PowerBiAuthoringService
             Theme = ThemeCatalog.Find(theme ?? _defaults.Theme).Id,
             Locale = Clone(_defaults.Locale),
         };
-        var armServer = server ?? _defaults.Server;
-        var armDatabase = database ?? _defaults.Database;
+        var resolvedServer = server ?? _defaults.Server;
+        var resolvedDatabase = database ?? _defaults.Database;
         // A data source is set only when both a server and a database are known; otherwise the
         // report starts without one.
-        if (!string.IsNullOrWhiteSpace(armServer) && !string.IsNullOrWhiteSpace(armDatabase))
+        if (!string.IsNullOrWhiteSpace(resolvedServer) && !string.IsNullOrWhiteSpace(resolvedDatabase))
         {
-            project.DataSource = new DataSourceSpec { Server = armServer, Database = armDatabase, Mode = NormaliseMode(mode) };
+            project.DataSource = new DataSourceSpec { Server = resolvedServer, Database = resolvedDatabase, Mode = NormaliseMode(mode) };
         }
         return Saved(project, $"Created report '{project.Title}'.");
     }
@@ -65,13 +65,13 @@ public sealed class PowerBiAuthoringService
         var project = _workspace.Load(report);
         // The server falls back from the argument to the current data source and then to the
         // configured default.
-        var armServer = server ?? project.DataSource?.Server ?? _defaults.Server ?? throw new PowerBiException("server_required", "No SQL Server is configured on this agent, so the call must name the server.");
+        var resolvedServer = server ?? project.DataSource?.Server ?? _defaults.Server ?? throw new PowerBiException("server_required", "No SQL Server is configured on this agent, so the call must name the server.");
         if (string.IsNullOrWhiteSpace(database))
         {
             throw new PowerBiException("database_required", "Name the database.");
         }
-        project.DataSource = new DataSourceSpec { Server = armServer, Database = database.Trim(), Mode = NormaliseMode(mode ?? project.DataSource?.Mode) };
-        return Saved(project, $"Data source set to {armServer} / {database.Trim()} ({project.DataSource.Mode}).");
+        project.DataSource = new DataSourceSpec { Server = resolvedServer, Database = database.Trim(), Mode = NormaliseMode(mode ?? project.DataSource?.Mode) };
+        return Saved(project, $"Data source set to {resolvedServer} / {database.Trim()} ({project.DataSource.Mode}).");
     }
 
     public async Task<object> AddTableAsync(
@@ -328,11 +328,11 @@ public sealed class PowerBiAuthoringService
     public object CreatePersianCalendar(string report, string? tableName, int? startYear, int? endYear, IReadOnlyList<string> relateTo)
     {
         var project = _workspace.Load(report);
-        var today = JalaliCalendar.PersianYear(DateTime.Today);
+        var thisYear = JalaliCalendar.PersianYear(DateTime.Today);
         // With no years given, the range is centred on today's Persian year. For example, if today
         // is year 1403 with 2 years back and 1 ahead, the calendar covers 1401 to 1404.
-        var start = startYear ?? today - _defaults.CalendarYearsBack;
-        var end = endYear ?? today + _defaults.CalendarYearsAhead;
+        var start = startYear ?? thisYear - _defaults.CalendarYearsBack;
+        var end = endYear ?? thisYear + _defaults.CalendarYearsAhead;
         var name = string.IsNullOrWhiteSpace(tableName) ? "تاریخ" : tableName.Trim();
 
         var calendar = JalaliCalendar.Build(name, start, end, _defaults.WeekStartsOnSaturday);
@@ -501,7 +501,7 @@ public sealed class PowerBiAuthoringService
         // The old flag is read before it is overwritten, so the check further down can tell
         // whether the flow actually changed. Calling this twice with the same direction leaves the
         // geometry alone.
-        var flippedFromRtl = locale.RightToLeft;
+        var wasRightToLeft = locale.RightToLeft;
         locale.Culture = "fa-IR";
         locale.Calendar = "jalali";
         locale.RightToLeft = rightToLeft ?? true;
@@ -513,7 +513,7 @@ public sealed class PowerBiAuthoringService
 
         // Turning from left-to-right into right-to-left must mirror the geometry too, or the visuals
         // that were laid out for the old flow would overlap. Turning the other way mirrors back.
-        if (flippedFromRtl != locale.RightToLeft)
+        if (wasRightToLeft != locale.RightToLeft)
         {
             foreach (var page in project.Pages)
             {

@@ -6,7 +6,7 @@ using System.Text.Json.Nodes;
 
 namespace Eltarel.PowerBi.ReportServer;
 
-/// <summary>The Report Service connection one operation uses: which portal, and the optional account it signs in with.</summary>
+/// <summary>The Report Server connection one operation uses: which portal, and the optional account it signs in with.</summary>
 public sealed record ReportServerConnection(string PortalUrl, string? UserName = null, string? Password = null)
 {
 }
@@ -16,7 +16,7 @@ public sealed record DataSourceCredential(string UserName, string Password, bool
 {
 }
 
-/// <summary>The product name and exact version a Report Service portal reports.</summary>
+/// <summary>The product name and exact version a Report Server portal reports.</summary>
 public sealed record ReportServerInfo(string ProductName, string ProductVersion, string PortalUrl)
 {
 }
@@ -110,9 +110,9 @@ public sealed class ReportServerClient : IDisposable
     public async Task<IReadOnlyList<ReportServerItem>> ListAsync(string folder, CancellationToken cancellationToken)
     {
         var path = NormaliseFolder(folder);
-        var expand = $"Folders(Path='{Escape(path)}')/CatalogItems?$select=Name,Path,Type";
+        var relativeUrl = $"Folders(Path='{Escape(path)}')/CatalogItems?$select=Name,Path,Type";
 
-        var body = await SendAsync(HttpMethod.Get, expand, null, cancellationToken);
+        var body = await SendAsync(HttpMethod.Get, relativeUrl, null, cancellationToken);
         // A response without a "value" array, including an empty body, yields an empty list rather
         // than an error.
         if (body?["value"] is not JsonArray items)

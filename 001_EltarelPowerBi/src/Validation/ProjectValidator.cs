@@ -304,15 +304,15 @@ public static partial class ProjectValidator
             }
 
             // A Jalali date picker filters its column: the bound column is what decides which rows are shown. Pointing it
-            // at display text such as titlejalali, the natural reflex because that is what other visuals show, produces a
+            // at display text such as PersianDate, the natural reflex because that is what other visuals show, produces a
             // slicer that opens, highlights a date and filters nothing - the failure nobody can debug. The date column is
             // the only name that was ever true.
             if (type.Name == "jalaliDatePicker" && visual.Bindings.TryGetValue("date", out var bindings)
-                && bindings.FirstOrDefault() is { } target_ && project.FindTable(target_.Table)?.FindColumn(target_.Field) is { } column
+                && bindings.FirstOrDefault() is { } dateField && project.FindTable(dateField.Table)?.FindColumn(dateField.Field) is { } column
                 && column.DataType is not (ColumnTypes.Date or ColumnTypes.DateTime))
             {
                 error("date_picker_column", target,
-                    $"The date picker filters a real date column, but {target_.Display} is {column.DataType}. Bind it to the date table's Date column, not to Persian text.");
+                    $"The date picker filters a real date column, but {dateField.Display} is {column.DataType}. Bind it to the date table's Date column, not to Persian text.");
             }
         }
     }
