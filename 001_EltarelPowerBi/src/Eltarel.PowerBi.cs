@@ -51,7 +51,7 @@ public sealed record ProjectSummary(
     int Measures,
     int Pages,
     int Visuals,
-    System.DateTimeOffset ModifiedAtUtc,
+    DateTimeOffset ModifiedAtUtc,
     string? PbixFile,
     bool PbixIsCurrent);
 

@@ -143,7 +143,7 @@ public sealed class PowerBiAuthoringService
             }
             // With no columns listed, every discovered column is loaded under its own name,
             // visible, with its type mapped from SQL.
-            columns = discovered.Select(column => new ColumnInput(column.Name, null, null, null, false)).ToArray();
+            columns = discovered.Select(column => new ColumnInput(column.Name)).ToArray();
         }
         foreach (var column in columns)
         {
@@ -161,7 +161,7 @@ public sealed class PowerBiAuthoringService
                 source = found.Name;
                 // An explicit Type from the caller wins; the SQL-derived type only fills a gap.
                 // Without discovery and without a type, the column falls back to "string".
-                type ??= Eltarel.PowerBi.Semantic.ModelText.FromSqlType(found.SqlType);
+                type ??= ModelText.FromSqlType(found.SqlType);
             }
             table.Columns.Add(new ColumnSpec
             {
@@ -370,7 +370,7 @@ public sealed class PowerBiAuthoringService
             dateColumn = $"{name}[Date]",
             visibleColumns = calendar.Columns.Where(column => !column.Hidden).Select(column => $"{name}[{column.Name}]"),
             relationships,
-            note = $"Use {name}[PersianYearMonth] or {name}[PersianDate] on chart axes, and bind date filters to {name}[{"Date"}].",
+            note = $"Use {name}[PersianYearMonth] or {name}[PersianDate] on chart axes, and bind date filters to {name}[Date].",
         });
     }
 
@@ -552,7 +552,7 @@ public sealed class PowerBiAuthoringService
         {
             var role = template.Roles.FirstOrDefault(candidate => string.Equals(candidate.Name, roleName, StringComparison.OrdinalIgnoreCase))
                 ?? throw new PowerBiException("template_role_unknown", $"Template '{template.Id}' has no role '{roleName}'. Its roles are: {string.Join(", ", template.Roles.Select(candidate => candidate.Name))}.");
-            var binding = Resolve(project, new FieldInput(reference, null));
+            var binding = Resolve(project, new FieldInput(reference));
             if (role.Kind == "measure" && !binding.IsMeasure)
             {
                 // A bare numeric column can stand in for a measure; it is aggregated when it is bound

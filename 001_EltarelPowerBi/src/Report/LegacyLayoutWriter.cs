@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Eltarel.PowerBi.Model;
@@ -109,7 +110,7 @@ public static class LegacyLayoutWriter
             {
                 if (!aliases.ContainsKey(field.Binding.Table))
                 {
-                    var alias = "t" + aliases.Count.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                    var alias = "t" + aliases.Count.ToString(CultureInfo.InvariantCulture);
                     aliases[field.Binding.Table] = alias;
                     from.Add(new JsonObject { ["Name"] = alias, ["Entity"] = field.Binding.Table, ["Type"] = 0 });
                 }
@@ -202,8 +203,8 @@ public static class LegacyLayoutWriter
             filters.Add(new JsonObject
             {
                 ["name"] = Naming.StableId("filter", visual.Name),
-                ["expression"] = ReportParts.Expression(topN.Item1, null),
-                ["filter"] = topN.Item2,
+                ["expression"] = ReportParts.Expression(topN.Field),
+                ["filter"] = topN.Filter,
                 ["type"] = "TopN",
                 ["howCreated"] = 1
             });

@@ -97,7 +97,7 @@ public static class ReportParts
                     caption = definition.Caption + " " + field.Field;
                 }
 
-                fields.Add(new PlacedField(field, role, representation, caption, null));
+                fields.Add(new PlacedField(field, role, representation, caption));
             }
         }
 

@@ -128,7 +128,7 @@ public static class JalaliDatePickerVisual
             {
                 // The frame covers columns 2–17 and rows 3–17, and its top rows 3–7 form the
                 // header bar.
-                var frame = x is >= 2 and <= 17 && y is >= 3 && y <= 17;
+                var frame = x is >= 2 and <= 17 && y is >= 3 and <= 17;
                 var bar = frame && y <= 7;
                 // Day cells repeat every 4 columns and 3 rows and are 2 pixels wide and 2 tall, so
                 // x = 4, 5, 8, 9, … and y = 10, 11, 13, 14.
