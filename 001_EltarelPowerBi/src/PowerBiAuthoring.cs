@@ -768,7 +768,7 @@ public sealed class PowerBiAuthoringService
             customTemplates = _workspace.Templates.CustomDirectory,
             themes = ThemeCatalog.All.Select(theme => new { theme.Id, theme.DisplayName, theme.Description }),
             visuals = VisualCatalog.All.Select(type => new { type.Name, type.Description, roles = type.Roles.Select(role => new { role.Name, role.Description }) }),
-            grid = new { columns = 12, rows = 12, note = "Column 0 is the reading edge: the right side of a right-to-left report. Omit the grid to place a visual in the next free space." },
+            grid = new { columns = LayoutEngine.Columns, rows = LayoutEngine.Rows, note = "Column 0 is the reading edge: the right side of a right-to-left report. Omit the grid to place a visual in the next free space." },
             formats = new[] { "currency", "currencyDisplay", "number", "decimal", "percent" },
         };
     }
@@ -822,9 +822,9 @@ public sealed class PowerBiAuthoringService
         return new
         {
             pbiviz = path,
-            visual = "Eltarel Jalali Date Picker",
-            visualVersion = "1.0.0.0",
-            apiVersion = "5.3.0",
+            visual = JalaliDatePickerVisual.DisplayName,
+            visualVersion = JalaliDatePickerVisual.Version,
+            apiVersion = JalaliDatePickerVisual.ApiVersion,
             modes = new[] { "range", "single", "input" },
             note = "Reports created through these tools embed the visual automatically. This file is for importing it by hand into another report: Visualizations pane → … → Import a visual from a file.",
         };

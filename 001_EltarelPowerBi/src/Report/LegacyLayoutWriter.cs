@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Eltarel.PowerBi.Model;
+using Eltarel.PowerBi.Visuals;
 
 namespace Eltarel.PowerBi.Report;
 
@@ -32,7 +33,7 @@ public static class LegacyLayoutWriter
         {
             // This fixed id names the resource package, its item, and the .pbiviz.json path, so
             // all three have to match.
-            const string id = "eltarelJalaliDatePicker7B1E4C9A2D5F4E63A8C1D0F2B3A49586";
+            const string id = JalaliDatePickerVisual.Guid;
             resources.Add(new JsonObject
             {
                 ["resourcePackage"] = new JsonObject
